@@ -364,7 +364,7 @@ namespace Hourglass.Gameplay
             {
                 c.State = CycleState.Paused;
                 // Having no roof takes priority over rain exposure.
-                c.Stall = f.m_hasRoof ? Stall.Rain : Stall.NoRoof;
+                c.Stall = f.m_hasRoof ? Stall.Exposed : Stall.NoRoof;
                 c.Rate = 0f;
             }
             return c;
@@ -409,7 +409,7 @@ namespace Hourglass.Gameplay
             Tuple<float, Stall> c;
             // A cached result is reused for up to one beehive tick.
             if (HiveChecks.TryGetValue(b, out c) && now - c.Item1 < BeehiveTick) return c.Item2;
-            Stall s = !b.CheckBiome() ? Stall.Excluded : !b.HaveFreeSpace() ? Stall.Full : Stall.None;
+            Stall s = !b.CheckBiome() ? Stall.Biome : !b.HaveFreeSpace() ? Stall.Crowded : Stall.None;
             // Entries for destroyed hives are removed only once more than 64 hives are cached.
             if (HiveChecks.Count > 64)
             {

@@ -48,7 +48,7 @@ namespace Hourglass.Visual
         // --- Public surface ------------------------------------------------
 
         /// <summary>Show the sand. <paramref name="running"/> also draws it moving down the neck.</summary>
-        public void SetProgress(float progress, bool running)
+        public void SetProgress(float progress, bool running = false)
         {
             if (float.IsNaN(progress)) progress = 0f;
             _running = running;
