@@ -191,7 +191,7 @@ namespace Jotunn.Managers
             if (ZNetScene.instance != null) found = ZNetScene.instance.GetPrefab(name);
             if (found == null && ObjectDB.instance != null) found = ObjectDB.instance.GetItemPrefab(name);
             if (found == null && _clones.TryGetValue(name, out var clone)) found = clone;
-            return found != null ? found : null;
+            return found != null ? found : null; // a destroyed prefab comes back as a true null
         }
 
         /// <summary>
