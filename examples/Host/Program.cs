@@ -52,7 +52,7 @@ namespace Host
                 flipping = visual.IsFlipping;
                 foreach (var src in Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
                     if (src.isPlaying && heard.Add(src)) Console.WriteLine($"[{t,5:0.0} s] sound: {src.clip.name}");
-                if (Math.Abs(t % 10f) < Frame / 2f || Math.Abs(t % 10f - 10f) < Frame / 2f)
+                if (t > 1f && (Math.Abs(t % 10f) < Frame / 2f || Math.Abs(t % 10f - 10f) < Frame / 2f))
                     Console.WriteLine($"[{t,5:0.0} s] {Plain(glass.GetHoverText())}");
             }
 

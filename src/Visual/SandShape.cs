@@ -40,7 +40,7 @@ namespace Hourglass.Visual
         /// One extra leading point, because the pile starts on the axis at the floor and then goes
         /// out to the wall.
         /// </summary>
-        public const int PileCount = 1 + 1 + WallPts + 1 + SurfPts + 1; // 21
+        public const int PileCount = 1 + 1 + WallPts + 1 + SurfPts; // 21
 
         /// <summary>Angle of repose of the pile, relative to horizontal.</summary>
         private const float Slope = 0.55f;
