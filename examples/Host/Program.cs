@@ -53,7 +53,7 @@ namespace Host
                 foreach (var src in Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
                     if (src.isPlaying && heard.Add(src)) Console.WriteLine($"[{t,5:0.0} s] sound: {src.clip.name}");
                 if (t > 1f && (Math.Abs(t % 10f) < Frame / 2f || Math.Abs(t % 10f - 10f) < Frame / 2f))
-                    Console.WriteLine($"[{t,5:0.0} s] {Plain(glass.GetHoverText())}");
+                    Console.WriteLine($"[{t,5:0.0} s] {Sand(visual)} | {Plain(glass.GetHoverText())}");
             }
 
             Console.WriteLine("\nE on the glass:");
@@ -61,6 +61,41 @@ namespace Host
             Console.WriteLine("  " + Plain(Player.m_localPlayer.LastMessage));
             for (int i = 0; i < 20; i++) Application.RunFrame(Frame);
             Console.WriteLine("  " + Plain(glass.GetHoverText()));
+
+            Console.WriteLine("\nGlasses by stations that stand still:");
+            // A fermenter with a floor for a roof but no walls, started on mead a minute ago.
+            var fermenter = Place("fermenter", new Vector3(40f, 0f, 10f));
+            Place("wood_floor", new Vector3(40f, 2f, 10f));
+            var zdo = fermenter.GetComponent<ZNetView>().GetZDO();
+            zdo.Set(ZDOVars.s_content, "MeadBaseTasty".GetStableHashCode());
+            zdo.Set(ZDOVars.s_startTime, ZNet.instance.GetTime().AddSeconds(-60).Ticks);
+            Watch(new Vector3(40f, 0f, 8.8f));
+            // A hive with a floor built close over it, then one where the bees find the wrong land.
+            Place("piece_beehive", new Vector3(70f, 0f, 10f));
+            Place("wood_floor", new Vector3(70f, 1f, 10f));
+            Watch(new Vector3(70f, 0f, 8.8f));
+            WorldGenerator.instance.Biome = Heightmap.Biome.Mountain;
+            Place("piece_beehive", new Vector3(100f, 0f, 10f));
+            Watch(new Vector3(100f, 0f, 8.8f));
+        }
+
+        /// <summary>Places a wooden glass there, lets it find its station and prints its hover text.</summary>
+        private static void Watch(Vector3 at)
+        {
+            var glass = Place("piece_hourglass_wood", at).GetComponent<HourglassPiece>();
+            for (int i = 0; i < 60; i++) Application.RunFrame(Frame);
+            Console.WriteLine("  " + Plain(glass.GetHoverText()));
+        }
+
+        /// <summary>How high the sand stands in each bulb, as the sand meshes have it (mm).</summary>
+        private static string Sand(SandglassVisual visual)
+        {
+            string Height(string part)
+            {
+                var r = visual.GetComponentsInChildren<MeshRenderer>(true).First(m => m.name == part);
+                return r.enabled ? (r.GetComponent<MeshFilter>().sharedMesh.bounds.size.y * 1000f).ToString("0") : "0";
+            }
+            return $"sand {Height("SandTop")} mm above, {Height("SandPile")} mm below";
         }
 
         private static GameObject Place(string prefab, Vector3 at)
