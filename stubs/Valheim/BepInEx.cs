@@ -18,34 +18,24 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public BepInDependency(string DependencyGUID)
-        {
-            this.DependencyGUID = DependencyGUID;
-        }
-
-        public string DependencyGUID { get; }
+        public BepInDependency(string DependencyGUID) { }
     }
 
     public class PluginInfo
     {
-        internal PluginInfo(BepInPlugin metadata, string location)
+        internal PluginInfo(string location)
         {
-            Metadata = metadata;
             Location = location;
         }
-
-        public BepInPlugin Metadata { get; }
 
         /// <summary>File path of the plug-in's assembly.</summary>
         public string Location { get; }
@@ -73,7 +63,7 @@ namespace BepInEx
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             if (meta == null) throw new InvalidOperationException(GetType().FullName + " has no BepInPlugin attribute.");
             Logger = new ManualLogSource(meta.Name);
-            Info = new PluginInfo(meta, GetType().Assembly.Location);
+            Info = new PluginInfo(GetType().Assembly.Location);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"));
         }
 
@@ -88,8 +78,6 @@ namespace BepInEx.Logging
     public enum LogLevel
     {
         Debug,
-        Info,
-        Message,
         Warning,
         Error,
     }
@@ -107,8 +95,6 @@ namespace BepInEx.Logging
         public string SourceName { get; }
 
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
-        public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
 
@@ -124,7 +110,7 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Configuration
 {
-    public sealed class ConfigDefinition : IEquatable<ConfigDefinition>
+    public sealed class ConfigDefinition
     {
         public ConfigDefinition(string section, string key)
         {
@@ -136,8 +122,6 @@ namespace BepInEx.Configuration
         public string Key { get; }
 
         public bool Equals(ConfigDefinition other) => !ReferenceEquals(other, null) && other.Section == Section && other.Key == Key;
-        public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
-        public override int GetHashCode() => (Section, Key).GetHashCode();
         public override string ToString() => Section + "." + Key;
     }
 
@@ -157,13 +141,6 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
-        public Type ValueType { get; }
-
         /// <summary>The nearest acceptable value.</summary>
         public abstract object Clamp(object value);
 
@@ -173,7 +150,7 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("The maximum is below the minimum.");
             MinValue = minValue;

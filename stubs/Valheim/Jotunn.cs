@@ -29,30 +29,18 @@ namespace Jotunn.Utils
 {
     public enum CompatibilityLevel
     {
-        NotEnforced,
-        VersionCheckOnly,
         EveryoneMustHaveMod,
     }
 
     public enum VersionStrictness
     {
-        None,
-        Major,
         Minor,
-        Patch,
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
     public class NetworkCompatibilityAttribute : Attribute
     {
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceVersion)
-        {
-            EnforceModOnClients = enforceModOnClients;
-            EnforceVersion = enforceVersion;
-        }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceVersion { get; }
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceVersion) { }
     }
 }
 
@@ -64,14 +52,10 @@ namespace Jotunn.Configs
         {
             Item = item;
             Amount = amount;
-            AmountPerLevel = amountPerLevel;
-            Recover = recover;
         }
 
         public string Item { get; set; }
         public int Amount { get; set; }
-        public int AmountPerLevel { get; set; }
-        public bool Recover { get; set; }
     }
 
     public class PieceConfig
@@ -107,10 +91,7 @@ namespace Jotunn.Configs
                     Main.Log.LogWarning("Unknown item '" + r.Item + "' in the requirements of " + piece.name + ".");
                     continue;
                 }
-                resources.Add(new Piece.Requirement
-                {
-                    m_resItem = item, m_amount = r.Amount, m_amountPerLevel = r.AmountPerLevel, m_recover = r.Recover
-                });
+                resources.Add(new Piece.Requirement { m_resItem = item, m_amount = r.Amount });
             }
             piece.m_resources = resources.ToArray();
 
@@ -314,10 +295,7 @@ namespace Jotunn.Managers
         public CustomLocalization GetLocalization() => _localization;
     }
 
-    public class ConfigurationSynchronizationEventArgs : EventArgs
-    {
-        public bool InitialSynchronization { get; set; }
-    }
+    public class ConfigurationSynchronizationEventArgs : EventArgs { }
 
     public class SynchronizationManager
     {
@@ -330,7 +308,7 @@ namespace Jotunn.Managers
         /// ConfigurationManagerAttributes.IsAdminOnly) to the server's values, given as .cfg texts by
         /// key, then raises OnConfigurationSynchronized. Other entries keep their local values.
         /// </summary>
-        public void ApplyServerValues(ConfigFile file, IDictionary<string, string> valuesByKey, bool initial = false)
+        public void ApplyServerValues(ConfigFile file, IDictionary<string, string> valuesByKey)
         {
             foreach (var entry in file.Entries)
             {
@@ -338,7 +316,7 @@ namespace Jotunn.Managers
                 try { entry.SetSerializedValue(text); }
                 catch (Exception e) { Main.Log.LogWarning("Server value of " + entry.Definition + " not applied: " + e.Message); }
             }
-            OnConfigurationSynchronized?.Invoke(this, new ConfigurationSynchronizationEventArgs { InitialSynchronization = initial });
+            OnConfigurationSynchronized?.Invoke(this, new ConfigurationSynchronizationEventArgs());
         }
 
         private static bool IsAdminOnly(ConfigEntryBase entry)
@@ -351,10 +329,8 @@ namespace Jotunn.Managers
 
     public static class GUIManager
     {
-        /// <summary>Stand-in switch the host sets for a run without graphics.</summary>
-        public static bool Headless { get; set; }
-
-        public static bool IsHeadless() => Headless;
+        /// <summary>The hosts here always have a screen (of sorts).</summary>
+        public static bool IsHeadless() => false;
     }
 
     public class RenderManager

@@ -1,8 +1,9 @@
 // Stands in for the Unity engine (UnityEngine, UnityEngine.Audio, UnityEngine.Rendering) as far as the
 // plug-in, its self test and the other stand-ins use it. Real where jobs run through it: the object
 // model (hierarchy, components, Instantiate, Destroy), the math, frames and coroutines
-// (Application.RunFrame), simple physics over colliders, and meshes, materials, textures and audio
-// clips that keep what is set on them. Nothing is rendered or heard.
+// (Application.RunFrame), simple physics over colliders, meshes that keep their geometry,
+// materials that keep their properties and audio clips that keep their samples. Nothing is
+// rendered or heard.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -15,13 +16,9 @@ using UnityEngine.Rendering;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags
-    {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61,
-    }
+    public enum HideFlags { DontUnloadUnusedAsset = 32 }
 
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
@@ -32,16 +29,11 @@ namespace UnityEngine
     /// </summary>
     public class Object
     {
-        private static int _lastId;
-
-        [NonSerialized] private int _id = ++_lastId;
         [NonSerialized] internal bool _destroyed;
         [NonSerialized] private string _name = "";
 
         public virtual string name { get => _name; set => _name = value; }
         public HideFlags hideFlags { get; set; }
-
-        public int GetInstanceID() => _id;
 
         public static bool operator ==(Object a, Object b)
         {
@@ -68,15 +60,6 @@ namespace UnityEngine
 
         internal virtual void DestroyNow() => _destroyed = true;
 
-        /// <summary>A shallow copy with a new id; assets with contents override it.</summary>
-        internal virtual Object Copy()
-        {
-            var c = (Object)MemberwiseClone();
-            c._id = ++_lastId;
-            c._destroyed = false;
-            return c;
-        }
-
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, default, default);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
@@ -86,21 +69,15 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, default, default);
 
         /// <summary>
-        /// A GameObject (or a component's GameObject) is copied with its whole hierarchy; each
-        /// component is made with its constructor, then its serialized fields are copied, with
-        /// references into the copied hierarchy pointed at the copies. Awake runs on the copy when
-        /// it is active in the hierarchy.
+        /// A GameObject (or a component's GameObject; nothing else is copied here) is copied with
+        /// its whole hierarchy; each component is made with its constructor, then its serialized
+        /// fields are copied, with references into the copied hierarchy pointed at the copies.
+        /// Awake runs on the copy when it is active in the hierarchy.
         /// </summary>
         private static Object Clone(Object original, Transform parent, bool place, Vector3 pos, Quaternion rot)
         {
             if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
-            GameObject src = original as GameObject ?? (original as Component)?.gameObject;
-            if (src is null)
-            {
-                Object copy = original.Copy();
-                copy.name = original.name + "(Clone)";
-                return copy;
-            }
+            GameObject src = original as GameObject ?? ((Component)original).gameObject;
             var map = new Dictionary<Object, Object>();
             GameObject root = src.CopyShell(map);
             foreach (var kv in map)
@@ -163,7 +140,6 @@ namespace UnityEngine
                 if (go is T g) found.Add(g);
                 foreach (Component c in go._components) if (c is T tc) found.Add(tc);
             }
-            if (sortMode == FindObjectsSortMode.InstanceID) found.Sort((a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
             return found.ToArray();
         }
     }
@@ -183,8 +159,6 @@ namespace UnityEngine
         private readonly Transform _transform;
         private bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -195,8 +169,6 @@ namespace UnityEngine
 
         public Transform transform => _transform;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
-        public bool activeSelf => _activeSelf;
         public bool activeInHierarchy =>
             _activeSelf && !_destroyed && (_transform.parent is null || _transform.parent.gameObject.activeInHierarchy);
 
@@ -294,7 +266,7 @@ namespace UnityEngine
         /// <summary>An unparented copy of this subtree: names, layers, local placement and freshly constructed components.</summary>
         internal GameObject CopyShell(Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(name) { layer = layer, tag = tag, hideFlags = hideFlags, _activeSelf = _activeSelf };
+            var copy = new GameObject(name) { layer = layer, hideFlags = hideFlags, _activeSelf = _activeSelf };
             map[this] = copy;
             map[_transform] = copy._transform;
             copy._transform.localPosition = _transform.localPosition;
@@ -389,7 +361,7 @@ namespace UnityEngine
 
         internal Transform() { }
 
-        public Transform parent { get => _parent; set => SetParent(value, true); }
+        public Transform parent => _parent;
 
         public Transform root
         {
@@ -470,26 +442,21 @@ namespace UnityEngine
         }
 
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
         public Vector3 InverseTransformPoint(Vector3 point) => worldToLocalMatrix.MultiplyPoint3x4(point);
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
             this.position = position;
             this.rotation = rotation;
         }
-
-        internal override void DestroyNow() => Debug.LogError("Destroying the transform component is not permitted.");
     }
 }
 
 namespace UnityEngine
 {
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Exception }
 
     public static class Application
     {
@@ -497,20 +464,23 @@ namespace UnityEngine
 
         public static event LogCallback logMessageReceived;
 
+        private static bool _quit;
+
         public static bool runInBackground { get; set; }
 
-        /// <summary>Stand-in: set by Quit; the host ends its run on it.</summary>
-        public static bool HasQuit { get; set; }
-
-        public static void Quit() => HasQuit = true;
+        /// <summary>Ends the run: no frame runs after it.</summary>
+        public static void Quit() => _quit = true;
 
         /// <summary>
-        /// Stand-in: one frame of deltaTime seconds. Advances Time; Start (once, before its first
-        /// Update), then Update on every enabled behaviour active in the hierarchy;
-        /// steps the coroutines, then those waiting for the end of the frame; then performs the
-        /// Destroy calls whose time has come.
+        /// Stand-in: one frame of deltaTime seconds (none once Quit was called). Advances Time;
+        /// Start (once, before its first Update), then Update on every enabled behaviour active in
+        /// the hierarchy; steps the coroutines, then those waiting for the end of the frame; then
+        /// performs the Destroy calls whose time has come.
         /// </summary>
-        public static void RunFrame(float deltaTime) => Frames.Run(deltaTime);
+        public static void RunFrame(float deltaTime)
+        {
+            if (!_quit) Frames.Run(deltaTime);
+        }
 
         internal static void Log(string condition, string stackTrace, LogType type) =>
             logMessageReceived?.Invoke(condition, stackTrace, type);
@@ -537,16 +507,13 @@ namespace UnityEngine
     /// <summary>Writes to the console and raises Application.logMessageReceived.</summary>
     public static class Debug
     {
-        public static void Log(object message) => Write(LogType.Log, message?.ToString() ?? "Null", "");
-        public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null", "");
         public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null", "");
         public static void LogException(Exception exception) =>
             Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "");
 
         private static void Write(LogType type, string condition, string stackTrace)
         {
-            (type == LogType.Log ? Console.Out : Console.Error).WriteLine("[Unity " + type + "] " + condition
-                + (type == LogType.Exception ? "\n" + stackTrace : ""));
+            Console.Error.WriteLine("[Unity " + type + "] " + condition + (type == LogType.Exception ? "\n" + stackTrace : ""));
             Application.Log(condition, stackTrace, type);
         }
     }
@@ -557,12 +524,9 @@ namespace UnityEngine
         private static readonly System.Random _rng = new System.Random(0);
 
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)_rng.NextDouble() * (maxInclusive - minInclusive);
-        public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : _rng.Next(minInclusive, maxExclusive);
     }
 
-    public class YieldInstruction { }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
+    public sealed class WaitForEndOfFrame { }
 
     /// <summary>Stepped as a nested routine: the caller resumes once keepWaiting is false.</summary>
     public abstract class CustomYieldInstruction : IEnumerator
@@ -570,7 +534,7 @@ namespace UnityEngine
         public abstract bool keepWaiting { get; }
         public object Current => null;
         public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
+        public void Reset() { }
     }
 
     /// <summary>Counts from the first check (the yield) until Time.realtimeSinceStartup has moved on by waitTime.</summary>
@@ -592,11 +556,9 @@ namespace UnityEngine
                 return false;
             }
         }
-
-        public override void Reset() => _until = -1;
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal IEnumerator Routine;
         internal MonoBehaviour Owner;
@@ -741,7 +703,7 @@ namespace UnityEngine
 namespace UnityEngine
 {
     [Serializable]
-    public struct Vector2 : IEquatable<Vector2>
+    public struct Vector2
     {
         public float x, y;
 
@@ -755,24 +717,18 @@ namespace UnityEngine
         public float sqrMagnitude => x * x + y * y;
         public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
 
-        public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
-
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
         public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
 
-        public bool Equals(Vector2 other) => x.Equals(other.x) && y.Equals(other.y);
-        public override bool Equals(object other) => other is Vector2 v && Equals(v);
+        public override bool Equals(object other) => other is Vector2 v && x.Equals(v.x) && y.Equals(v.y);
         public override int GetHashCode() => (x, y).GetHashCode();
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
     }
 
     [Serializable]
-    public struct Vector3 : IEquatable<Vector3>, IFormattable
+    public struct Vector3 : IFormattable
     {
         public float x, y, z;
 
@@ -812,7 +768,6 @@ namespace UnityEngine
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
@@ -821,14 +776,12 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
         /// <summary>Approximate, as in Unity: the difference is shorter than 1e-5.</summary>
         public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
 
-        public bool Equals(Vector3 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z);
-        public override bool Equals(object other) => other is Vector3 v && Equals(v);
+        public override bool Equals(object other) => other is Vector3 v && x.Equals(v.x) && y.Equals(v.y) && z.Equals(v.z);
         public override int GetHashCode() => (x, y, z).GetHashCode();
         public override string ToString() => ToString(null, null);
         public string ToString(string format) => ToString(format, null);
@@ -846,7 +799,7 @@ namespace UnityEngine
 namespace UnityEngine
 {
     [Serializable]
-    public struct Quaternion : IEquatable<Quaternion>
+    public struct Quaternion
     {
         public float x, y, z, w;
 
@@ -865,10 +818,6 @@ namespace UnityEngine
             float tx = 2f * (q.y * v.z - q.z * v.y), ty = 2f * (q.z * v.x - q.x * v.z), tz = 2f * (q.x * v.y - q.y * v.x);
             return new Vector3(v.x + q.w * tx + q.y * tz - q.z * ty, v.y + q.w * ty + q.z * tx - q.x * tz, v.z + q.w * tz + q.x * ty - q.y * tx);
         }
-
-        /// <summary>Equal when the rotations match within Unity's tolerance (dot above 0.999999).</summary>
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
 
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
@@ -949,16 +898,11 @@ namespace UnityEngine
                 return m < Mathf.Epsilon ? identity : new Quaternion(x / m, y / m, z / m, w / m);
             }
         }
-
-        public bool Equals(Quaternion other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
-        public override bool Equals(object other) => other is Quaternion q && Equals(q);
-        public override int GetHashCode() => (x, y, z, w).GetHashCode();
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
     }
 
     /// <summary>Column-major as in Unity: m{row}{column}, index = row + column * 4.</summary>
     [Serializable]
-    public struct Matrix4x4 : IEquatable<Matrix4x4>
+    public struct Matrix4x4
     {
         public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
 
@@ -1071,13 +1015,13 @@ namespace UnityEngine
 
         public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !(a == b);
 
-        public bool Equals(Matrix4x4 other)
+        public override bool Equals(object other)
         {
-            for (int i = 0; i < 16; i++) if (!this[i].Equals(other[i])) return false;
+            if (!(other is Matrix4x4 m)) return false;
+            for (int i = 0; i < 16; i++) if (!this[i].Equals(m[i])) return false;
             return true;
         }
 
-        public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
         public override int GetHashCode() => (m00, m11, m22, m03, m13, m23).GetHashCode();
     }
 }
@@ -1089,7 +1033,6 @@ namespace UnityEngine
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 57.29578f;
-        public const float Infinity = float.PositiveInfinity;
         public static readonly float Epsilon = float.Epsilon;
 
         public static float Sin(float f) => (float)Math.Sin(f);
@@ -1102,32 +1045,26 @@ namespace UnityEngine
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
-        public static int Max(int a, int b) => a > b ? a : b;
-        public static float Floor(float f) => (float)Math.Floor(f);
-        public static float Ceil(float f) => (float)Math.Ceiling(f);
         /// <summary>Halves go to the even neighbour, as in Unity.</summary>
         public static float Round(float f) => (float)Math.Round(f);
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-
-        public static bool Approximately(float a, float b) =>
-            Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
     }
 
     /// <summary>An axis-aligned box; Contains is inclusive; ClosestPoint of an inside point is the point.</summary>
     [Serializable]
-    public struct Bounds : IEquatable<Bounds>
+    public struct Bounds
     {
         private Vector3 m_Center, m_Extents;
 
         public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
 
-        public Vector3 center { get => m_Center; set => m_Center = value; }
-        public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
-        public Vector3 extents { get => m_Extents; set => m_Extents = value; }
-        public Vector3 min { get => m_Center - m_Extents; set => SetMinMax(value, max); }
-        public Vector3 max { get => m_Center + m_Extents; set => SetMinMax(min, value); }
+        public Vector3 center => m_Center;
+        public Vector3 size => m_Extents * 2f;
+        public Vector3 extents => m_Extents;
+        public Vector3 min => m_Center - m_Extents;
+        public Vector3 max => m_Center + m_Extents;
 
         public void SetMinMax(Vector3 min, Vector3 max)
         {
@@ -1162,16 +1099,11 @@ namespace UnityEngine
             return new Bounds(m.MultiplyPoint3x4(center), we * 2f);
         }
 
-        public static bool operator ==(Bounds a, Bounds b) => a.m_Center == b.m_Center && a.m_Extents == b.m_Extents;
-        public static bool operator !=(Bounds a, Bounds b) => !(a == b);
-        public bool Equals(Bounds other) => m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents);
-        public override bool Equals(object other) => other is Bounds b && Equals(b);
-        public override int GetHashCode() => (m_Center, m_Extents).GetHashCode();
         public override string ToString() => "Center: " + m_Center + ", Extents: " + m_Extents;
     }
 
     [Serializable]
-    public struct Color : IEquatable<Color>
+    public struct Color
     {
         public float r, g, b, a;
 
@@ -1179,42 +1111,22 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
         public static Color white => new Color(1f, 1f, 1f);
-        public static Color black => new Color(0f, 0f, 0f);
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
-        public static bool operator ==(Color x, Color y) =>
-            (x.r - y.r) * (x.r - y.r) + (x.g - y.g) * (x.g - y.g) + (x.b - y.b) * (x.b - y.b) + (x.a - y.a) * (x.a - y.a) < 9.99999944E-11f;
-        public static bool operator !=(Color x, Color y) => !(x == y);
 
-        public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
-        public override bool Equals(object other) => other is Color c && Equals(c);
-        public override int GetHashCode() => (r, g, b, a).GetHashCode();
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
+    /// <summary>Nothing reads a pixel here: textures take them and drop them.</summary>
     [Serializable]
-    public struct Color32 : IEquatable<Color32>
+    public struct Color32
     {
-        public byte r, g, b, a;
-
-        public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-
-        public bool Equals(Color32 other) => r == other.r && g == other.g && b == other.b && a == other.a;
-        public override bool Equals(object other) => other is Color32 c && Equals(c);
-        public override int GetHashCode() => (r, g, b, a).GetHashCode();
-        public override string ToString() => "RGBA(" + r + ", " + g + ", " + b + ", " + a + ")";
+        public Color32(byte r, byte g, byte b, byte a) { }
     }
 
+    /// <summary>Nothing reads a rectangle here: sprites and pixel reads only take one.</summary>
     [Serializable]
     public struct Rect
     {
-        public float x, y, width, height;
-
-        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-
-        public Vector2 size => new Vector2(width, height);
-
-        public override string ToString() =>
-            string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
+        public Rect(float x, float y, float width, float height) { }
     }
 
     [Serializable]
@@ -1229,7 +1141,7 @@ namespace UnityEngine
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     /// <summary>A fixed list of layer names (the game's names the code uses, after Unity's built-in ones).</summary>
     public struct LayerMask
@@ -1237,13 +1149,8 @@ namespace UnityEngine
         private static readonly string[] Names =
         {
             "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "",
-            "character", "piece", "terrain", "item", "static_solid", "piece_nonsolid", "Default_small", "vehicle",
+            "piece", "terrain", "static_solid", "piece_nonsolid", "Default_small",
         };
-
-        public int value { get; set; }
-
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int value) => new LayerMask { value = value };
 
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(Names, layerName);
         public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
@@ -1262,19 +1169,14 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
+        public Vector3 point { get; internal set; }
+        public Vector3 normal { get; internal set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     /// <summary>World bounds and closest points follow the transform at once (no physics step).</summary>
     public class Collider : Component
     {
-        private bool _enabled = true;
-
-        public bool enabled { get => _enabled; set => _enabled = value; }
         public bool isTrigger { get; set; }
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
         public virtual Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
@@ -1322,64 +1224,14 @@ namespace UnityEngine
         public override Vector3 ClosestPoint(Vector3 position) => LocalBoxClosest(center, size, position);
     }
 
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
+    /// <summary>The plug-in only tells these kinds apart; none is made here.</summary>
+    public class SphereCollider : Collider { }
 
-        private Vector3 WorldCenter => transform.TransformPoint(center);
+    public class CapsuleCollider : Collider { }
 
-        private float WorldRadius
-        {
-            get
-            {
-                Vector3 s = transform.lossyScale;
-                return radius * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)));
-            }
-        }
-
-        public override Bounds bounds => new Bounds(WorldCenter, Vector3.one * (2f * WorldRadius));
-
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            Vector3 c = WorldCenter, d = position - c;
-            float r = WorldRadius;
-            return d.sqrMagnitude <= r * r ? position : c + d.normalized * r;
-        }
-    }
-
-    /// <summary>Stands as the box around it (ClosestPoint included).</summary>
-    public class CapsuleCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        /// <summary>0, 1, 2: along X, Y, Z.</summary>
-        public int direction { get; set; } = 1;
-
-        private Vector3 LocalSize
-        {
-            get
-            {
-                Vector3 s = Vector3.one * (2f * radius);
-                s[direction] = Math.Max(height, 2f * radius);
-                return s;
-            }
-        }
-
-        public override Bounds bounds => Bounds.Transformed(transform.localToWorldMatrix, center, LocalSize);
-        public override Vector3 ClosestPoint(Vector3 position) => LocalBoxClosest(center, LocalSize, position);
-    }
-
-    /// <summary>Stands as the box of its mesh's bounds.</summary>
     public class MeshCollider : Collider
     {
-        public Mesh sharedMesh { get; set; }
         public bool convex { get; set; }
-
-        private Bounds Local => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
-        public override Bounds bounds => Bounds.Transformed(transform.localToWorldMatrix, Local.center, Local.size);
-        public override Vector3 ClosestPoint(Vector3 position) => LocalBoxClosest(Local.center, Local.size, position);
     }
 
     public class Rigidbody : Component
@@ -1388,13 +1240,10 @@ namespace UnityEngine
         public Vector3 linearVelocity { get; set; }
     }
 
-    /// <summary>Queries over the enabled colliders of live objects (active in the hierarchy); there is no simulation.</summary>
+    /// <summary>Queries over the colliders of live objects (active in the hierarchy); there is no simulation.</summary>
     public static class Physics
     {
-        public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
-
-        public static bool queriesHitTriggers { get; set; } = true;
 
         public static void SyncTransforms() { }
 
@@ -1416,8 +1265,8 @@ namespace UnityEngine
         }
 
         /// <summary>The nearest hit against the colliders' world bounds.</summary>
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction)
         {
             hitInfo = default;
             Vector3 dir = direction.normalized;
@@ -1427,20 +1276,20 @@ namespace UnityEngine
             {
                 if (!Collider.Slab(origin, dir, c.bounds, out float d, out Vector3 n) || d > best) continue;
                 best = d;
-                hitInfo = new RaycastHit { point = origin + dir * d, normal = n, distance = d, collider = c };
+                hitInfo = new RaycastHit { point = origin + dir * d, normal = n, collider = c };
             }
             return hitInfo.collider != null;
         }
 
         private static List<Collider> Colliders(int layerMask, QueryTriggerInteraction q)
         {
-            bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            bool triggers = q != QueryTriggerInteraction.Ignore;
             var found = new List<Collider>();
             foreach (GameObject go in GameObject.Live)
             {
                 if ((layerMask & (1 << go.layer)) == 0 || !go.activeInHierarchy) continue;
                 foreach (Component c in go._components)
-                    if (c is Collider col && col.enabled && (triggers || !col.isTrigger)) found.Add(col);
+                    if (c is Collider col && (triggers || !col.isTrigger)) found.Add(col);
             }
             return found;
         }
@@ -1449,57 +1298,40 @@ namespace UnityEngine
 
 namespace UnityEngine
 {
-    /// <summary>Keeps what is set on it; bounds are recalculated when triangles are set and on RecalculateBounds.</summary>
+    /// <summary>
+    /// Keeps its vertices and their bounds, recalculated when triangles are set and on
+    /// RecalculateBounds; normals, UVs and triangles are taken and dropped, as nothing is drawn.
+    /// </summary>
     public sealed class Mesh : Object
     {
-        private List<Vector3> _vertices = new List<Vector3>(), _normals = new List<Vector3>();
+        private List<Vector3> _vertices = new List<Vector3>();
+        private List<Vector3> _normals = new List<Vector3>();
         private List<Vector2> _uv = new List<Vector2>();
-        private List<List<int>> _submeshes = new List<List<int>> { new List<int>() };
+        private List<int> _triangles = new List<int>();
 
         public IndexFormat indexFormat { get; set; }
-        public Bounds bounds { get; set; }
-        public int vertexCount => _vertices.Count;
-
-        public Vector3[] vertices { get => _vertices.ToArray(); set => _vertices = new List<Vector3>(value); }
-        public Vector3[] normals { get => _normals.ToArray(); set => _normals = new List<Vector3>(value); }
-        public Vector2[] uv { get => _uv.ToArray(); set => _uv = new List<Vector2>(value); }
-
-        public int[] triangles
-        {
-            get
-            {
-                var all = new List<int>();
-                foreach (List<int> s in _submeshes) all.AddRange(s);
-                return all.ToArray();
-            }
-            set
-            {
-                _submeshes = new List<List<int>> { new List<int>(value) };
-                RecalculateBounds();
-            }
-        }
+        public Bounds bounds { get; private set; }
+        public Vector3[] vertices => _vertices.ToArray();
+        public Vector3[] normals => _normals.ToArray();
+        public Vector2[] uv => _uv.ToArray();
+        public int[] triangles => _triangles.ToArray();
 
         public void SetVertices(List<Vector3> inVertices) => _vertices = new List<Vector3>(inVertices);
         public void SetNormals(List<Vector3> inNormals) => _normals = new List<Vector3>(inNormals);
-
-        /// <summary>Only channel 0 (uv) is kept.</summary>
-        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) _uv = new List<Vector2>(uvs); }
+        public void SetUVs(int channel, List<Vector2> uvs) => _uv = new List<Vector2>(uvs);
 
         public void SetTriangles(List<int> triangles, int submesh, bool keepVertices = false)
         {
-            while (_submeshes.Count <= submesh) _submeshes.Add(new List<int>());
-            _submeshes[submesh] = new List<int>(triangles);
+            _triangles = new List<int>(triangles);
             RecalculateBounds();
         }
-
-        public int[] GetTriangles(int submesh) => _submeshes[submesh].ToArray();
 
         public void Clear(bool keepVertexLayout = true)
         {
             _vertices = new List<Vector3>();
             _normals = new List<Vector3>();
             _uv = new List<Vector2>();
-            _submeshes = new List<List<int>> { new List<int>() };
+            _triangles = new List<int>();
             bounds = default;
         }
 
@@ -1513,62 +1345,21 @@ namespace UnityEngine
             foreach (Vector3 v in _vertices) b.Encapsulate(v);
             bounds = b;
         }
-
-        /// <summary>Area-weighted face normals, front faces wound clockwise as in Unity.</summary>
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[_vertices.Count];
-            foreach (List<int> s in _submeshes)
-                for (int i = 0; i + 2 < s.Count; i += 3)
-                {
-                    Vector3 a = _vertices[s[i]], face = Vector3.Cross(_vertices[s[i + 1]] - a, _vertices[s[i + 2]] - a);
-                    n[s[i]] += face; n[s[i + 1]] += face; n[s[i + 2]] += face;
-                }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            _normals = new List<Vector3>(n);
-        }
-
-        internal override Object Copy()
-        {
-            var m = (Mesh)base.Copy();
-            m._vertices = new List<Vector3>(_vertices);
-            m._normals = new List<Vector3>(_normals);
-            m._uv = new List<Vector2>(_uv);
-            m._submeshes = _submeshes.ConvertAll(s => new List<int>(s));
-            return m;
-        }
     }
 
     public class MeshFilter : Component
     {
-        private Mesh _sharedMesh;
-        [NonSerialized] private bool _ownMesh;
-
-        public Mesh sharedMesh { get => _sharedMesh; set { _sharedMesh = value; _ownMesh = false; } }
-
-        /// <summary>The filter's own copy of the shared mesh, made on first use.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (!_ownMesh || _sharedMesh == null) _sharedMesh = _sharedMesh != null ? Object.Instantiate(_sharedMesh) : new Mesh();
-                _ownMesh = true;
-                return _sharedMesh;
-            }
-            set => sharedMesh = value;
-        }
+        public Mesh sharedMesh { get; set; }
     }
 
     public class Renderer : Component
     {
         private bool _enabled = true;
         private Material[] _materials = new Material[0];
-        [NonSerialized] private bool _instanced;
 
         public bool enabled { get => _enabled; set => _enabled = value; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
         public Material sharedMaterial
         {
@@ -1577,56 +1368,24 @@ namespace UnityEngine
             {
                 if (_materials.Length == 0) _materials = new Material[1];
                 _materials[0] = value;
-                _instanced = false;
             }
         }
 
-        public Material[] sharedMaterials
-        {
-            get => (Material[])_materials.Clone();
-            set { _materials = value != null ? (Material[])value.Clone() : new Material[0]; _instanced = false; }
-        }
-
-        /// <summary>On first use the renderer's materials are replaced by its own copies, as in Unity.</summary>
-        public Material material
-        {
-            get
-            {
-                if (!_instanced)
-                    for (int i = 0; i < _materials.Length; i++)
-                        if (_materials[i] != null) _materials[i] = new Material(_materials[i]) { name = _materials[i].name + " (Instance)" };
-                _instanced = true;
-                return sharedMaterial;
-            }
-            set => sharedMaterial = value;
-        }
+        public Material[] sharedMaterials => (Material[])_materials.Clone();
     }
 
-    /// <summary>Bounds are the world box of its MeshFilter's mesh bounds.</summary>
-    public class MeshRenderer : Renderer
-    {
-        public override Bounds bounds
-        {
-            get
-            {
-                Mesh m = GetComponent<MeshFilter>()?.sharedMesh;
-                return m == null ? base.bounds : Bounds.Transformed(transform.localToWorldMatrix, m.bounds.center, m.bounds.size);
-            }
-        }
-    }
+    public class MeshRenderer : Renderer { }
 
     /// <summary>The property ids of Shader.PropertyToID are stable for the run; a material starts with its shader's properties.</summary>
     public sealed class Shader : Object
     {
         private static readonly Dictionary<string, int> Ids = new Dictionary<string, int>();
         private static readonly Dictionary<string, Shader> Found = new Dictionary<string, Shader>();
-        private static readonly string[] BuiltIn = { "Standard", "Legacy Shaders/Diffuse", "Sprites/Default", "Custom/Piece" };
+        private static readonly string[] BuiltIn = { "Standard", "Custom/Piece" };
 
         internal readonly Dictionary<int, object> Defaults = new Dictionary<int, object>();
 
         private Shader() { }
-
-        public int renderQueue { get; private set; } = 2000;
 
         public static int PropertyToID(string name)
         {
@@ -1642,10 +1401,8 @@ namespace UnityEngine
             s = new Shader { name = name };
             s.Defaults[PropertyToID("_Color")] = Color.white;
             s.Defaults[PropertyToID("_MainTex")] = null;
-            if (name == "Sprites/Default") s.renderQueue = 3000;
-            else
-                foreach (var kv in new[] { ("_Glossiness", 0.5f), ("_Metallic", 0f), ("_BumpScale", 1f), ("_Cutoff", 0.5f), ("_Mode", 0f), ("_SrcBlend", 1f), ("_DstBlend", 0f) })
-                    s.Defaults[PropertyToID(kv.Item1)] = kv.Item2;
+            foreach (var kv in new[] { ("_Glossiness", 0.5f), ("_Metallic", 0f), ("_BumpScale", 1f), ("_Cutoff", 0.5f), ("_Mode", 0f), ("_SrcBlend", 1f), ("_DstBlend", 0f) })
+                s.Defaults[PropertyToID(kv.Item1)] = kv.Item2;
             return Found[name] = s;
         }
     }
@@ -1657,7 +1414,6 @@ namespace UnityEngine
     public class Material : Object
     {
         private readonly Dictionary<int, object> _props = new Dictionary<int, object>();
-        private readonly Dictionary<int, Vector2> _scales = new Dictionary<int, Vector2>();
         private readonly List<string> _keywords = new List<string>();
         private int _renderQueue = -1;
 
@@ -1680,7 +1436,8 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public int renderQueue { get => _renderQueue >= 0 ? _renderQueue : shader != null ? shader.renderQueue : 2000; set => _renderQueue = value; }
+        /// <summary>The shader's queue (2000, geometry, for the shaders here) until set.</summary>
+        public int renderQueue { get => _renderQueue >= 0 ? _renderQueue : 2000; set => _renderQueue = value; }
 
         public string[] shaderKeywords
         {
@@ -1705,24 +1462,19 @@ namespace UnityEngine
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public void SetTexture(int nameID, Texture value) => _props[nameID] = value;
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public Vector2 GetTextureScale(int nameID) => _scales.TryGetValue(nameID, out Vector2 s) ? s : Vector2.one;
-        public Vector2 GetTextureScale(string name) => GetTextureScale(Shader.PropertyToID(name));
-        public void SetTextureScale(int nameID, Vector2 value) => _scales[nameID] = value;
-        public void SetTextureScale(string name, Vector2 value) => SetTextureScale(Shader.PropertyToID(name), value);
+        /// <summary>Nothing reads a texture's scale here.</summary>
+        public void SetTextureScale(int nameID, Vector2 value) { }
 
         public void CopyPropertiesFromMaterial(Material mat)
         {
             foreach (var kv in mat._props) _props[kv.Key] = kv.Value;
-            foreach (var kv in mat._scales) _scales[kv.Key] = kv.Value;
         }
-
-        internal override Object Copy() => new Material(this);
     }
 
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum RenderTextureFormat { ARGB32, Default = 7 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat }
+    public enum FilterMode { Bilinear = 1 }
+    public enum RenderTextureFormat { ARGB32 }
 
     public class Texture : Object
     {
@@ -1732,45 +1484,25 @@ namespace UnityEngine
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
 
-    /// <summary>Keeps its pixels (all clear at first); ReadPixels leaves them, as nothing is rendered.</summary>
+    /// <summary>Keeps its size; its pixels are taken and dropped, as nothing is drawn or read back.</summary>
     public class Texture2D : Texture
     {
-        private Color32[] _pixels;
-
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
-            _pixels = new Color32[width * height];
         }
 
-        public TextureFormat format { get; }
-        public bool isReadable { get; private set; } = true;
-
-        public void SetPixels32(Color32[] colors)
-        {
-            if (colors.Length != _pixels.Length) throw new ArgumentException("Texture2D.SetPixels32: size of data to be filled was larger than the size of data available in the source array.");
-            Array.Copy(colors, _pixels, colors.Length);
-        }
-
-        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) => isReadable = !makeNoLongerReadable;
+        public void SetPixels32(Color32[] colors) { }
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true) { }
-
-        internal override Object Copy()
-        {
-            var t = (Texture2D)base.Copy();
-            t._pixels = (Color32[])_pixels.Clone();
-            return t;
-        }
     }
 
     public class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format = RenderTextureFormat.Default)
+        private RenderTexture(int width, int height)
         {
             this.width = width;
             this.height = height;
@@ -1778,8 +1510,8 @@ namespace UnityEngine
 
         public static RenderTexture active { get; set; }
 
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default) =>
-            new RenderTexture(width, height, depthBuffer, format);
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) =>
+            new RenderTexture(width, height);
 
         public static void ReleaseTemporary(RenderTexture temp) { }
     }
@@ -1799,13 +1531,8 @@ namespace UnityEngine
         private Sprite() { }
 
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        /// <summary>In pixels from the rect's corner, as in Unity.</summary>
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
     }
 
     public class Camera : Behaviour
@@ -1856,18 +1583,11 @@ namespace UnityEngine
             Array.Copy(_data, start, data, 0, n);
             return true;
         }
-
-        internal override Object Copy()
-        {
-            var c = (AudioClip)base.Copy();
-            c._data = (float[])_data.Clone();
-            return c;
-        }
     }
 
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Linear = 1 }
 
-    /// <summary>No device: Play records the play (PlayCount), and isPlaying holds for the clip's length (or until Stop).</summary>
+    /// <summary>No device: Play records when it played, and isPlaying holds for the clip's length.</summary>
     public class AudioSource : Behaviour
     {
         [NonSerialized] private double _playedAt = double.NaN;
@@ -1880,19 +1600,11 @@ namespace UnityEngine
         public float dopplerLevel { get; set; } = 1f;
         public float volume { get; set; } = 1f;
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
-        /// <summary>Stand-in: how often Play was called.</summary>
-        [field: NonSerialized] public int PlayCount { get; private set; }
 
-        public bool isPlaying =>
-            !double.IsNaN(_playedAt) && (clip == null || Time._time - _playedAt < clip.length);
+        /// <summary>Without a clip nothing plays.</summary>
+        public bool isPlaying => !double.IsNaN(_playedAt) && clip != null && Time._time - _playedAt < clip.length;
 
-        public void Play()
-        {
-            PlayCount++;
-            _playedAt = Time._time;
-        }
-
-        public void Stop() => _playedAt = double.NaN;
+        public void Play() => _playedAt = Time._time;
     }
 }
 
@@ -1908,7 +1620,7 @@ namespace UnityEngine.Audio
         /// <summary>Stand-in: a group under parent (at the top when null); its path is "Parent/Name".</summary>
         internal AudioMixerGroup AddGroup(string name, AudioMixerGroup parent = null)
         {
-            var g = new AudioMixerGroup(this, name, parent == null ? name : parent.Path + "/" + name);
+            var g = new AudioMixerGroup(name, parent == null ? name : parent.Path + "/" + name);
             _groups.Add(g);
             return g;
         }
@@ -1920,21 +1632,19 @@ namespace UnityEngine.Audio
 
     public class AudioMixerGroup : Object
     {
-        internal AudioMixerGroup(AudioMixer mixer, string name, string path)
+        internal AudioMixerGroup(string name, string path)
         {
-            audioMixer = mixer;
             this.name = name;
             Path = path;
         }
 
-        public AudioMixer audioMixer { get; }
         internal string Path { get; }
     }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum IndexFormat { UInt16, UInt32 }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
+    public enum ShadowCastingMode { Off, On }
+    public enum IndexFormat { UInt32 = 1 }
+    public enum BlendMode { One = 1 }
 }

@@ -37,30 +37,22 @@ public static class ZDOVars
     public static readonly int s_startTime = "startTime".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();
     public static readonly int s_bakeTimer = "bakeTimer".GetStableHashCode();
-    public static readonly int s_spawnAmount = "spawnAmount".GetStableHashCode();
     /// <summary>A fire's state: 1 (or unset) burning, 0 put out.</summary>
     public static readonly int s_state = "state".GetStableHashCode();
 }
 
 /// <summary>
-/// A networked object's data: values by key hash, the prefab hash and the owner. Numbers convert
-/// between int, long and float on reading; a missing key gives the default.
+/// A networked object's data: values by key hash and the prefab hash. Numbers convert between
+/// int, long and float on reading; a missing key gives the default.
 /// </summary>
 public class ZDO
 {
-    /// <summary>This peer's id; a ZDO made here is owned by it.</summary>
-    public const long LocalPeer = 1L;
-
     private readonly Dictionary<int, object> _values = new Dictionary<int, object>();
     private readonly int _prefab;
-    private long _owner = LocalPeer;
 
     public ZDO(int prefab) { _prefab = prefab; }
 
     public int GetPrefab() => _prefab;
-    public long GetOwner() => _owner;
-    public void SetOwner(long uid) => _owner = uid;
-    public bool IsOwner() => _owner == LocalPeer;
 
     public void Set(int key, int value) => _values[key] = value;
     public void Set(int key, long value) => _values[key] = value;
@@ -86,7 +78,10 @@ public class ZDO
     }
 }
 
-/// <summary>Gives a live object its ZDO on Awake (unless m_forceDisableInit, as for a placement ghost).</summary>
+/// <summary>
+/// Gives a live object its ZDO on Awake (unless m_forceDisableInit, as for a placement ghost).
+/// There is no other peer: every ZDO is this one's own.
+/// </summary>
 public class ZNetView : MonoBehaviour
 {
     public static bool m_forceDisableInit;
@@ -103,8 +98,8 @@ public class ZNetView : MonoBehaviour
 
     public ZDO GetZDO() => _zdo;
     public bool IsValid() => _zdo != null;
-    public bool IsOwner() => _zdo != null && _zdo.IsOwner();
-    public void ClaimOwnership() { if (_zdo != null) _zdo.SetOwner(ZDO.LocalPeer); }
+    public bool IsOwner() => _zdo != null;
+    public void ClaimOwnership() { }
 
     /// <summary>Ends the ZDO at once and destroys the object.</summary>
     public void Destroy()
@@ -126,7 +121,6 @@ public class ZNet : MonoBehaviour
     private void Update() => m_netTime += Time.deltaTime;
 
     public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
-    public bool IsServer() => true;
 
     public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world) { }
     public static void ResetServerHost() { }
@@ -141,7 +135,6 @@ public class ZNetScene : MonoBehaviour
     private void Awake() => instance = this;
 
     public GameObject GetPrefab(string name) => m_prefabs.Find(p => p != null && p.name == name);
-    public GameObject GetPrefab(int hash) => m_prefabs.Find(p => p != null && p.name.GetStableHashCode() == hash);
 }
 
 /// <summary>The item prefabs by name.</summary>
@@ -165,14 +158,12 @@ public class ItemDrop : MonoBehaviour
     public class ItemData
     {
         public SharedData m_shared = new SharedData();
-        public int m_stack = 1;
         public GameObject m_dropPrefab;
 
         [Serializable]
         public class SharedData
         {
             public string m_name = "";
-            public int m_maxStackSize = 1;
             public PieceTable m_buildPieces;
         }
     }
@@ -181,7 +172,6 @@ public class ItemDrop : MonoBehaviour
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public Piece.PieceCategory m_selectedCategory;
 
     public bool GetPieceIndex(Piece p, out int index, out Piece.PieceCategory category)
     {
@@ -190,19 +180,18 @@ public class PieceTable : MonoBehaviour
         return index >= 0;
     }
 
-    public void SetCategory(Piece.PieceCategory category) => m_selectedCategory = category;
+    public void SetCategory(Piece.PieceCategory category) { }
 }
 
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture, All = 100 }
+    public enum PieceCategory { Misc, Crafting }
 
     [Serializable]
     public class Requirement
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_amountPerLevel = 1;
         public bool m_recover = true;
     }
 
@@ -217,10 +206,7 @@ public class Piece : MonoBehaviour
     public bool m_allowedInDungeons;
 }
 
-public class CraftingStation : MonoBehaviour
-{
-    public string m_name = "";
-}
+public class CraftingStation : MonoBehaviour { }
 
 public class WearNTear : MonoBehaviour
 {
@@ -250,21 +236,15 @@ public interface Interactable
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
 }
 
 public class Character : MonoBehaviour
 {
     /// <summary>Stand-in: the text of the last Message shown to this character (null before any).</summary>
     public string LastMessage { get; private set; }
-    /// <summary>Stand-in: where the last Message was shown.</summary>
-    public MessageHud.MessageType LastMessageType { get; private set; }
 
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
-    {
-        LastMessageType = type;
-        LastMessage = msg;
-    }
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) => LastMessage = msg;
 }
 
 public class Humanoid : Character
@@ -291,7 +271,7 @@ public class Humanoid : Character
 /// </summary>
 public class Player : Humanoid
 {
-    public enum PlacementStatus { Valid, Invalid, BlockedbyPlayer, NoBuildZone, PrivateZone, MoreSpace, NoTeleportArea, ExtensionMissingStation, WrongBiome, NeedCultivated, NeedDirt, NotInDungeon }
+    public enum PlacementStatus { Valid }
 
     public static Player m_localPlayer;
 
@@ -303,19 +283,11 @@ public class Player : Humanoid
     public GameObject m_placementGhost;
     public PlacementStatus m_placementStatus;
     public float m_lookPitch;
-    public bool m_godMode;
-    public bool m_ghostMode;
-    public GameObject m_hovering;
 
     private readonly Inventory _inventory = new Inventory();
-    private Vector3 _lookDir = Vector3.forward;
-    private int _selectedPiece;
 
     /// <summary>The build table of the equipped tool, null without one.</summary>
     public PieceTable m_buildPieces => m_rightItem != null ? m_rightItem.m_shared.m_buildPieces : null;
-
-    /// <summary>Stand-in: how often the build menu was refreshed.</summary>
-    public int PieceListUpdates { get; private set; }
 
     private void Awake()
     {
@@ -323,17 +295,18 @@ public class Player : Humanoid
         m_placeRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
     }
 
-    public void UpdateAvailablePiecesList() => PieceListUpdates++;
+    public void UpdateAvailablePiecesList() { }
     public bool IsTeleporting() => false;
-    public void SetGodMode(bool godMode) => m_godMode = godMode;
-    public void SetGhostMode(bool ghostmode) => m_ghostMode = ghostmode;
+    public void SetGodMode(bool godMode) { }
+    public void SetGhostMode(bool ghostmode) { }
     public Inventory GetInventory() => _inventory;
-    public void SetSelectedPiece(int index) => _selectedPiece = index;
+    public void SetSelectedPiece(int index) { }
     public void UpdatePlacementGhost(bool flashGuardStone) { }
     public bool TryPlacePiece(Piece piece) => false;
-    public void SetLookDir(Vector3 dir) => _lookDir = dir;
+    public void SetLookDir(Vector3 dir) { }
     public void UpdateEyeRotation() { }
-    public GameObject GetHoverObject() => m_hovering;
+    /// <summary>Nothing is hovered without the game's camera and ray.</summary>
+    public GameObject GetHoverObject() => null;
 }
 
 public class Inventory
@@ -348,11 +321,9 @@ public class Inventory
     {
         ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
         if (drop == null) return false;
-        _items.Add(new ItemDrop.ItemData { m_shared = drop.m_itemData.m_shared, m_stack = amount, m_dropPrefab = prefab });
+        _items.Add(new ItemDrop.ItemData { m_shared = drop.m_itemData.m_shared, m_dropPrefab = prefab });
         return true;
     }
-
-    public List<ItemDrop.ItemData> GetAllItems() => _items;
 }
 
 /// <summary>Wards: none here, so access is always allowed.</summary>
@@ -516,7 +487,6 @@ public class Smelter : MonoBehaviour
         {
             t = 0f;
             if (m_maxOre > 0) RemoveOneOre();
-            z.Set(ZDOVars.s_spawnAmount, z.GetInt(ZDOVars.s_spawnAmount) + 1);
         }
         SetBakeTimer(t);
     }
@@ -644,8 +614,6 @@ public class Fermenter : MonoBehaviour
     public class ItemConversion
     {
         public ItemDrop m_from;
-        public ItemDrop m_to;
-        public int m_producedItems = 6;
     }
 
     public string m_name = "";
@@ -694,9 +662,10 @@ public class Fermenter : MonoBehaviour
 }
 
 /// <summary>
-/// Honey level (s_level) and product time (s_product) in the ZDO; Update stamps s_lastTime and,
-/// in a biome of m_biome (WorldGenerator.Biome) and with cover at most m_maxCover, adds the
-/// frame's time and a honey each m_secPerUnit up to m_maxHoney.
+/// Honey level (s_level) and product time (s_product) in the ZDO. Update, in a biome of m_biome
+/// (WorldGenerator.Biome) and with cover at most m_maxCover, stamps s_lastTime and adds the time
+/// since the last stamp, a honey each m_secPerUnit up to m_maxHoney. As in the game, a hive that
+/// stands still leaves s_lastTime as it was, so that time counts once it goes on.
 /// </summary>
 public class Beehive : MonoBehaviour
 {
@@ -722,11 +691,12 @@ public class Beehive : MonoBehaviour
     private void Update()
     {
         ZDO z = Zdo;
-        if (z == null || !_nview.IsOwner()) return;
-        if (ZNet.instance != null) z.Set(ZDOVars.s_lastTime, ZNet.instance.GetTime().Ticks);
+        if (z == null || !_nview.IsOwner() || ZNet.instance == null || !CheckBiome() || !HaveFreeSpace()) return;
+        long now = ZNet.instance.GetTime().Ticks, last = z.GetLong(ZDOVars.s_lastTime, now);
+        z.Set(ZDOVars.s_lastTime, now);
         int level = GetHoneyLevel();
-        if (level >= m_maxHoney || !CheckBiome() || !HaveFreeSpace()) return;
-        float p = z.GetFloat(ZDOVars.s_product) + Time.deltaTime;
+        if (level >= m_maxHoney) return;
+        float p = z.GetFloat(ZDOVars.s_product) + (float)TimeSpan.FromTicks(Math.Max(0L, now - last)).TotalSeconds;
         if (p >= m_secPerUnit)
         {
             p = 0f;
@@ -828,7 +798,7 @@ public class Fireplace : MonoBehaviour
 public class Heightmap : MonoBehaviour
 {
     [Flags]
-    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
+    public enum Biome { Meadows = 1, Mountain = 4, BlackForest = 8, Plains = 16 }
 }
 
 public class WorldGenerator
@@ -846,12 +816,10 @@ public class ZoneSystem : MonoBehaviour
     public static ZoneSystem instance;
     public float m_waterLevel = -30f;
 
-    /// <summary>Stand-in: the height of the flat ground everywhere.</summary>
-    public float GroundHeight { get; set; }
-
     private void Awake() => instance = this;
 
-    public float GetGroundHeight(Vector3 p) => GroundHeight;
+    /// <summary>Stand-in: the ground is flat, at height 0.</summary>
+    public float GetGroundHeight(Vector3 p) => 0f;
 }
 
 /// <summary>The sound mixer; m_masterMixer has the "Master" group with an "SFX" group under it.</summary>
@@ -865,9 +833,6 @@ public class AudioMan : MonoBehaviour
 
 public static class Utils
 {
-    /// <summary>Stand-in: the folder SetSaveDataPath was given.</summary>
-    public static string SaveDataPath { get; private set; }
-
     public static Camera GetMainCamera() => Camera.main;
     public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
 
@@ -878,7 +843,8 @@ public static class Utils
         return i >= 0 ? name.Substring(0, i) : name;
     }
 
-    public static void SetSaveDataPath(string path) => SaveDataPath = path;
+    /// <summary>Stand-in: nothing is saved here.</summary>
+    public static void SetSaveDataPath(string path) { }
 
     public static float DistanceXZ(Vector3 v0, Vector3 v1)
     {
@@ -909,7 +875,6 @@ public class Localization
     }
 
     public void SetLanguage(string language) => _language = language;
-    public string GetSelectedLanguage() => _language;
 
     public string Localize(string text)
     {
@@ -924,34 +889,26 @@ public class Localization
 /// <summary>The running game; Start is what Harmony patches for world start.</summary>
 public class Game : MonoBehaviour
 {
-    public static Game instance;
-
-    /// <summary>Stand-in: Start has run.</summary>
-    public bool Started { get; private set; }
-
     public static void SetProfile(string filename, FileHelpers.FileSource fileSource) { }
 
-    private void Awake() => instance = this;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Start() => Started = true;
+    private void Start() { }
 }
 
 // ---------------------------------------------------------------- world tour (self test only; plain)
 
 public static class FileHelpers
 {
-    public enum FileSource { Auto, Local, Legacy, Cloud }
+    public enum FileSource { Legacy }
 }
 
 public class PlayerProfile
 {
     public bool m_firstSpawn = true;
-    public string Name { get; private set; }
 
-    public PlayerProfile(string filename = null, FileHelpers.FileSource fileSource = FileHelpers.FileSource.Auto) { }
+    public PlayerProfile(string filename, FileHelpers.FileSource fileSource) { }
 
-    public void SetName(string name) => Name = name;
+    public void SetName(string name) { }
     public bool Save() => true;
 }
 
@@ -1031,7 +988,7 @@ public static class Vanilla
     /// </summary>
     public static void StartWorld()
     {
-        foreach (GameObject go in Made) if (go != null) Object.Destroy(go);
+        foreach (GameObject go in Made) if (go != null) Object.DestroyImmediate(go);
         Made.Clear();
         Mats.Clear();
 
@@ -1043,7 +1000,6 @@ public static class Vanilla
         main.AddComponent<AudioMan>().m_masterMixer = NewMixer();
         WorldGenerator.instance = new WorldGenerator();
         GameObject camera = Live("Main Camera");
-        camera.tag = "MainCamera";
         camera.AddComponent<Camera>();
         GameObject player = Live("Player");
         player.AddComponent<ZNetView>();
@@ -1097,7 +1053,6 @@ public static class Vanilla
         ItemDrop honey = Item("Honey", "honey", "Honey");
         ItemDrop sap = Item("Sap", "sap", "Sap");
         ItemDrop meadBase = Item("MeadBaseTasty", "mead_tasty_base", "Tasty mead base");
-        ItemDrop mead = Item("MeadTasty", "mead_tasty", "Tasty mead");
         Model(Item("BronzeNails", "bronzenails", "Bronze nails").gameObject, "bronzenails");
         Model(Item("IronNails", "ironnails", "Iron nails").gameObject, "ironnails");
         var table = new GameObject("_HammerPieceTable");
@@ -1107,8 +1062,7 @@ public static class Vanilla
 
         CraftingStation workbench = Prefab("piece_workbench", "workbench", "Workbench", new Vector3(2f, 1f, 1f), "wood")
             .AddComponent<CraftingStation>();
-        workbench.m_name = "$piece_workbench";
-        Prefab("forge", "forge", "Forge", new Vector3(2f, 1.5f, 1.5f), "stone").AddComponent<CraftingStation>().m_name = "$piece_forge";
+        Prefab("forge", "forge", "Forge", new Vector3(2f, 1.5f, 1.5f), "stone").AddComponent<CraftingStation>();
 
         Piece beam = Prefab("wood_beam", "woodbeam", "Wood beam", new Vector3(2f, 0.25f, 0.25f), "wood").GetComponent<Piece>();
         beam.m_craftingStation = workbench;
@@ -1160,7 +1114,7 @@ public static class Vanilla
         Fermenter ferm = Prefab("fermenter", "fermenter", "Fermenter", new Vector3(1.2f, 1.5f, 1.2f), "wood").AddComponent<Fermenter>();
         ferm.m_name = "$piece_fermenter";
         ferm.m_fermentationDuration = 2400f;
-        ferm.m_conversion.Add(new Fermenter.ItemConversion { m_from = meadBase, m_to = mead });
+        ferm.m_conversion.Add(new Fermenter.ItemConversion { m_from = meadBase });
 
         Beehive hive = Prefab("piece_beehive", "beehive", "Beehive", new Vector3(0.8f, 1.2f, 0.8f), "wood").AddComponent<Beehive>();
         hive.m_name = "$piece_beehive";

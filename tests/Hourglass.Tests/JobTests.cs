@@ -168,6 +168,9 @@ namespace Hourglass.Tests
             var visual = glass.Glass;
             Assert.InRange(visual.Progress, 0.5f, 0.6f); // 16 s of 30
             Assert.True(visual.IsRunning);
+            // The upper sand's mesh stands at the level of what is left in the top bulb.
+            var top = visual.GetComponentsInChildren<MeshFilter>(true).First(m => m.name == "SandTop").sharedMesh;
+            Assert.Equal(SandShape.LevelForFill(1f - visual.Progress), top.bounds.max.y, 3);
 
             smelter.SetBakeTimer(29f);
             bool flipped = false;
