@@ -1,6 +1,7 @@
 // The example host. It plays BepInEx's part (the plug-in loaded as BepInEx loads it, with its
 // config in BepInEx/config under the current folder) and Valheim's part (a world with a smelter, a
-// kiln and a bronze glass, run frame by frame), and prints what a player would see and hear.
+// kiln and a bronze glass, run frame by frame, then glasses by a fermenter and two hives that stand
+// still), and prints what a player would see and hear.
 using System;
 using System.Collections.Generic;
 using System.Linq;
