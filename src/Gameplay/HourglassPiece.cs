@@ -282,10 +282,11 @@ namespace Hourglass.Gameplay
 
             // A burning slot counts itself as ready, so one is taken off.
             int ready = c.Burn ? c.Ready - 1 : c.Ready;
+            string burnIn = glance || c.BurnIn < 0f || c.Burn ? "" : Lang.In(c.Real(c.BurnIn), r);
             if (ready > 0)
-                parts.Add(glance || c.BurnIn < 0f || c.Burn
+                parts.Add(burnIn.Length == 0
                     ? Lang.T("hg_ready", ready)
-                    : Lang.T("hg_ready_burn", ready, Lang.In(c.Real(c.BurnIn), r)));
+                    : Lang.T("hg_ready_burn", ready, burnIn));
             parts.RemoveAll(string.IsNullOrEmpty);
             return string.Join(" · ", parts);
         }

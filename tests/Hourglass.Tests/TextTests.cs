@@ -73,6 +73,10 @@ namespace Hourglass.Tests
             var spit = new Cycle { State = CycleState.Running, Total = 25f, Elapsed = 10f, Rate = 1f, Ready = 1, BurnIn = 20f,
                 AllDone = -1f, Fuel = -1f };
             Assert.Equal("0:15 left · 1 done, burns in 0:20", Line(spit, StationKind.Cooking));
+            spit.State = CycleState.Paused;
+            spit.Stall = Stall.NoFire;
+            spit.Rate = 0f; // nothing burns while the spit stands still
+            Assert.Equal("stands still – no fire beneath · 0:15 left · 1 done", Line(spit, StationKind.Cooking));
         }
 
         [Fact]
@@ -92,6 +96,8 @@ namespace Hourglass.Tests
                         Assert.DoesNotContain("hg_", HourglassPiece.StateLine(c, Readout.Glance, StationKind.Smelter));
                     }
                 }
+                Assert.EndsWith("· 1 fertig", HourglassPiece.StateLine(new Cycle { State = CycleState.Paused, Stall = Stall.NoFire,
+                    Total = 25f, Ready = 1, BurnIn = 20f, AllDone = -1f, Fuel = -1f }, Readout.Exact, StationKind.Cooking));
                 Assert.Equal("steht still – den Bienen gefällt die Gegend nicht",
                     HourglassPiece.StateLine(new Cycle { State = CycleState.Paused, Stall = Stall.Biome }, Readout.Glance, StationKind.Beehive));
             }
