@@ -1,7 +1,8 @@
 // The example host. It plays BepInEx's part (the plug-in loaded as BepInEx loads it, with its
 // config in BepInEx/config under the current folder) and Valheim's part (a world with a smelter, a
 // kiln and a bronze glass, run frame by frame, then glasses by a fermenter and two hives that stand
-// still), and prints what a player would see and hear.
+// still), and prints what a player would see and hear. When HOURGLASS_SELFTEST has started the
+// self test, the host runs frames for it instead, until it quits.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,6 +27,13 @@ namespace Host
 
             // Valheim's part: the world starts (prefabs, Jotunn's event, Game.Start).
             Vanilla.StartWorld();
+            if (HourglassPlugin.Instance.GetComponent<Hourglass.Dev.SelfTest>() != null)
+            {
+                // HOURGLASS_SELFTEST started the self test: it drives, as in the game, until it quits.
+                Console.WriteLine("Self test: report in " + Environment.GetEnvironmentVariable("HOURGLASS_SELFTEST"));
+                while (Application.RunFrame(Frame)) { }
+                return;
+            }
             Console.WriteLine("\nThe hammer's Crafting row:");
             foreach (var v in Variant.All)
             {

@@ -475,11 +475,12 @@ namespace UnityEngine
         /// Stand-in: one frame of deltaTime seconds (none once Quit was called). Advances Time;
         /// Start (once, before its first Update), then Update on every enabled behaviour active in
         /// the hierarchy; steps the coroutines, then those waiting for the end of the frame; then
-        /// performs the Destroy calls whose time has come.
+        /// performs the Destroy calls whose time has come. Returns whether the frame ran.
         /// </summary>
-        public static void RunFrame(float deltaTime)
+        public static bool RunFrame(float deltaTime)
         {
             if (!_quit) Frames.Run(deltaTime);
+            return !_quit;
         }
 
         internal static void Log(string condition, string stackTrace, LogType type) =>

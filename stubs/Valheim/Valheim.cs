@@ -929,6 +929,8 @@ public class FejdStartup : MonoBehaviour
     public World m_world;
     public bool m_startingWorld;
 
+    private void Awake() => instance = this;
+
     public void TransitionToMainScene() { }
 }
 
@@ -938,6 +940,8 @@ public class EnvMan : MonoBehaviour
     public bool m_debugTimeOfDay;
     public float m_debugTime;
     public string m_debugEnv = "";
+
+    private void Awake() => instance = this;
 }
 
 public class ClutterSystem : MonoBehaviour
@@ -951,12 +955,16 @@ public class ClutterSystem : MonoBehaviour
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
+
+    private void Awake() => instance = this;
 }
 
 public class Hud : MonoBehaviour
 {
     public static Hud instance;
     public bool m_userHidden;
+
+    private void Awake() => instance = this;
 }
 
 public class TreeBase : MonoBehaviour { }
@@ -981,8 +989,9 @@ public static class Vanilla
     private static PieceTable _hammer;
 
     /// <summary>
-    /// Creates the managers (ZNet, ZNetScene, ObjectDB, ZoneSystem, WorldGenerator, AudioMan), a
-    /// main camera, the local player, Localization.instance in English, the items and the station
+    /// Creates the managers (ZNet, ZNetScene, ObjectDB, ZoneSystem, WorldGenerator, AudioMan, the
+    /// main menu's FejdStartup, EnvMan, Hud), a main camera with the GameCamera, the local player
+    /// with its body, Localization.instance in English, the items and the station
     /// prefabs under an inactive holder; then raises Jotunn's OnVanillaPrefabsAvailable, adds a Game
     /// and runs one frame, so Game.Start has run on return.
     /// </summary>
@@ -998,12 +1007,18 @@ public static class Vanilla
         main.AddComponent<ZNetScene>();
         main.AddComponent<ObjectDB>();
         main.AddComponent<AudioMan>().m_masterMixer = NewMixer();
+        main.AddComponent<FejdStartup>();
+        main.AddComponent<EnvMan>();
+        main.AddComponent<Hud>();
         WorldGenerator.instance = new WorldGenerator();
         GameObject camera = Live("Main Camera");
         camera.AddComponent<Camera>();
+        camera.AddComponent<GameCamera>();
         GameObject player = Live("Player");
         player.AddComponent<ZNetView>();
+        Rigidbody body = player.AddComponent<Rigidbody>();
         Player.m_localPlayer = player.AddComponent<Player>();
+        Player.m_localPlayer.m_body = body;
 
         GameObject holder = Live("_VanillaPrefabs");
         holder.SetActive(false);

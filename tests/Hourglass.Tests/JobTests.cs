@@ -262,5 +262,32 @@ namespace Hourglass.Tests
                 Object.DestroyImmediate(host);
             }
         }
+
+        [Fact]
+        public void SelfTest_RunsItsWorldTour_InTheExampleHost_AndWritesItsReport()
+        {
+            // As a user runs it: the built host, the two variables and -savedir in scratch folders.
+            string dir = Directory.CreateTempSubdirectory("hourglass-selftest").FullName;
+            string hostDll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "Hourglass.Tests"),
+                Path.Combine("examples", "Host")), "Host.dll");
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardOutput = true };
+            start.ArgumentList.Add(hostDll);
+            start.ArgumentList.Add("-savedir");
+            start.ArgumentList.Add(Path.Combine(dir, "save"));
+            start.Environment["HOURGLASS_SELFTEST"] = Path.Combine(dir, "report");
+            start.Environment["HOURGLASS_SELFTEST_WORLD"] = "1";
+            using (var process = System.Diagnostics.Process.Start(start))
+            {
+                process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(120_000));
+            }
+
+            string[] report = File.ReadAllLines(Path.Combine(dir, "report", "report.txt"));
+            Assert.Matches(@"^RESULT pass \d+ fail \d+$", report[^1]);
+            Assert.Contains("PASS a fresh glass watches the nearest work station: smelter (expected smelter)", report);
+            Assert.Contains("PASS mead ready: the bell: Done chimes +1 (expected Done chimes +1)", report);
+            // Only what needs the game's hammer placement or the player's hover ray fails here.
+            Assert.All(report.Where(l => l.StartsWith("FAIL")), l => Assert.Matches("built on|player's hover finds", l));
+        }
     }
 }
