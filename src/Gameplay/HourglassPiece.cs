@@ -207,7 +207,8 @@ namespace Hourglass.Gameplay
             }
 
             _cycle = cycle;
-            _hasCycle = true;
+            // A read without a station is no cycle, so the reset above is not repeated.
+            _hasCycle = _station != null;
         }
 
         // --- Hoverable / Interactable ----------------------------------

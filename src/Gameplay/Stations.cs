@@ -378,11 +378,11 @@ namespace Hourglass.Gameplay
                 return new Cycle { State = CycleState.Done, AllDone = -1f, Fuel = -1f, Item = ItemName(b.m_honeyItem) };
             float elapsed = z.GetFloat(ZDOVars.s_product, 0f);
             Stall stall = HiveStall(b);
-            if (stall != Stall.None)
+            if (stall == Stall.None)
             {
                 long ticks = z.GetLong(ZDOVars.s_lastTime, 0L);
-                // While stalled, time since the stored last update is added, so the shown progress
-                // follows the real clock. Ticks are DateTime ticks.
+                // While producing, time since the stored last update is added, so the shown progress
+                // follows the real clock between the hive's updates. Ticks are DateTime ticks.
                 if (ticks > 0) elapsed += (float)Math.Max(0.0, (ZNet.instance.GetTime() - new DateTime(ticks)).TotalSeconds);
             }
             var c = new Cycle

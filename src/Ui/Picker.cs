@@ -49,7 +49,7 @@ public sealed class Picker : Border
     /// Selected is an index into this option list; a new list resets it through Select, so an
     /// out-of-range index becomes -1.
     /// </summary>
-    public void SetOptions(IEnumerable<(string Label, Brush? Dot)> options, int selected)
+    public void SetOptions(IEnumerable<(string Label, Brush? Dot)> options, int selected = -1)
     {
         _options = options.ToArray();
         Select(selected);

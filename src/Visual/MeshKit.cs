@@ -100,7 +100,7 @@ namespace Hourglass.Visual
             m.SetVertices(Vertices);
             m.SetNormals(Normals);
             m.SetUVs(0, UVs);
-            m.SetTriangles(Triangles, 0, keepVertices: true);
+            m.SetTriangles(Triangles, 0, calculateBounds: true);
             // Tangents are needed by normal-mapped vanilla shaders; the normals are kept as baked.
             m.RecalculateTangents();
             return m;

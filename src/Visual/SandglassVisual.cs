@@ -84,7 +84,11 @@ namespace Hourglass.Visual
             _topL = topL;
             _pile = pile;
             _stream = stream;
-            // This forces new meshes for the new transforms the next time EnsureInit runs.
+            // This forces new meshes for the new transforms the next time EnsureInit runs. The old
+            // ones are made by code, so they are destroyed here.
+            if (_dTopU != null) Destroy(_dTopU.Mesh);
+            if (_dTopL != null) Destroy(_dTopL.Mesh);
+            if (_dPile != null) Destroy(_dPile.Mesh);
             _inited = false;
             SetProgress(0f, false);
         }

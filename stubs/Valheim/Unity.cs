@@ -1321,10 +1321,10 @@ namespace UnityEngine
         public void SetNormals(List<Vector3> inNormals) => _normals = new List<Vector3>(inNormals);
         public void SetUVs(int channel, List<Vector2> uvs) => _uv = new List<Vector2>(uvs);
 
-        public void SetTriangles(List<int> triangles, int submesh, bool keepVertices = false)
+        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true)
         {
             _triangles = new List<int>(triangles);
-            RecalculateBounds();
+            if (calculateBounds) RecalculateBounds();
         }
 
         public void Clear(bool keepVertexLayout = true)

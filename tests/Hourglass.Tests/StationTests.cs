@@ -138,9 +138,12 @@ namespace Hourglass.Tests
         {
             using var s = new Scene(25);
             var free = s.Place<Beehive>("piece_beehive", Vector3.zero);
+            // Producing, the time since its last update counts.
             Zdo(free).Set(ZDOVars.s_product, 300f);
+            Zdo(free).Set(ZDOVars.s_lastTime, ZNet.instance.GetTime().AddSeconds(-100).Ticks);
             var c = Read(free);
-            Assert.Equal((CycleState.Running, "$item_honey", 300f, 4500f), (c.State, c.Item, c.Elapsed, c.AllDone));
+            Assert.Equal((CycleState.Running, "$item_honey", 4400f), (c.State, c.Item, c.AllDone));
+            Assert.Equal(400f, c.Elapsed, 1);
 
             var crowded = s.Place<Beehive>("piece_beehive", new Vector3(10f, 0f, 0f));
             s.Place("wood_floor", new Vector3(10f, 1f, 0f));
@@ -150,7 +153,7 @@ namespace Hourglass.Tests
             Zdo(full).Set(ZDOVars.s_level, 4);
             Assert.Equal(CycleState.Done, Read(full).State);
 
-            // Standing still, the time since its last update still counts.
+            // Standing still, it does not.
             var away = s.Place<Beehive>("piece_beehive", new Vector3(30f, 0f, 0f));
             Zdo(away).Set(ZDOVars.s_product, 300f);
             Zdo(away).Set(ZDOVars.s_lastTime, ZNet.instance.GetTime().AddSeconds(-100).Ticks);
@@ -158,7 +161,7 @@ namespace Hourglass.Tests
             try { c = Read(away); }
             finally { WorldGenerator.instance.Biome = Heightmap.Biome.Meadows; }
             Assert.Equal((CycleState.Paused, Stall.Biome, 0f), (c.State, c.Stall, c.Rate));
-            Assert.Equal(400f, c.Elapsed, 1);
+            Assert.Equal(300f, c.Elapsed, 1);
         }
 
         [Fact]
