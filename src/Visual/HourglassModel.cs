@@ -518,10 +518,10 @@ namespace Hourglass.Visual
                 else if (r > 0.97) v = 1f;     // catch-lights
                 // v is at most 1, so the byte casts stay within 0 to 255; the Min keeps the ×1.02
                 // channel from passing 1.
-                var b = (byte)(v * 255f);
-                var g = (byte)(Mathf.Min(1f, v * 1.02f) * 255f);
-                var rr = (byte)(v * 0.97f * 255f);
-                px[i] = new Color32(g, b, rr, 255);
+                var green = (byte)(v * 255f);
+                var red = (byte)(Mathf.Min(1f, v * 1.02f) * 255f);
+                var blue = (byte)(v * 0.97f * 255f);
+                px[i] = new Color32(red, green, blue, 255);
             }
             t.SetPixels32(px);
             // Mipmaps are rebuilt here and the texture stays readable.

@@ -199,9 +199,9 @@ namespace Hourglass.Visual
 
             // Volume of a cone with the floor radius at the angle of repose: π·r²·(0.55·r)/3.
             // Below this volume the pile is a free-standing cone and has no flat part.
-            float cyl = Mathf.PI * RAbove(0f) * RAbove(0f) * (Slope * RAbove(0f)) / 3f;
+            float cone = Mathf.PI * RAbove(0f) * RAbove(0f) * (Slope * RAbove(0f)) / 3f;
             float fill, rStar, s;
-            if (v <= cyl)
+            if (v <= cone)
             {
                 fill = 0f;
                 // Inverts V = π·0.55·r³/3 to get the cone radius.
