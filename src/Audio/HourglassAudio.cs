@@ -509,10 +509,10 @@ namespace Hourglass.Audio
                     if (tn < 0) continue;
                     // A 4 ms linear attack avoids a click at each onset.
                     float env = Mathf.Clamp01(tn / 0.004f);
-                    v += p.Item3 * env * (Mathf.Sin(6.2831855f * p.Item2 * tn) * Mathf.Exp(-tn * 1.7f)
-                        + 0.5f * Mathf.Sin(6.2831855f * p.Item2 * 2f * tn) * Mathf.Exp(-tn * 2.7f)
-                        + 0.32f * Mathf.Sin(6.2831855f * p.Item2 * 2.76f * tn) * Mathf.Exp(-tn * 3.9f)
-                        + 0.12f * Mathf.Sin(6.2831855f * p.Item2 * 5.4f * tn) * Mathf.Exp(-tn * 7f));
+                    v += p.Item3 * env * (Mathf.Sin(Dsp.TwoPi * p.Item2 * tn) * Mathf.Exp(-tn * 1.7f)
+                        + 0.5f * Mathf.Sin(Dsp.TwoPi * p.Item2 * 2f * tn) * Mathf.Exp(-tn * 2.7f)
+                        + 0.32f * Mathf.Sin(Dsp.TwoPi * p.Item2 * 2.76f * tn) * Mathf.Exp(-tn * 3.9f)
+                        + 0.12f * Mathf.Sin(Dsp.TwoPi * p.Item2 * 5.4f * tn) * Mathf.Exp(-tn * 7f));
                 }
                 // The last 0.4 s ramp linearly to zero at 3 s.
                 o[i] = v * Mathf.Clamp01((3f - t) / 0.4f);

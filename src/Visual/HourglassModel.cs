@@ -80,7 +80,6 @@ namespace Hourglass.Visual
         {
             // These boxes must track the mesh dimensions by hand; changing a geometry constant
             // means updating them too.
-            var scale = Scale;
             // The cradle box reaches 0.155 above the pivot. With PivotY ≈ 0.203 that gives a
             // height ≈ 0.358, or ≈ 0.61 after Scale.
             var height = PivotY + 0.155f;
@@ -89,19 +88,19 @@ namespace Hourglass.Visual
             {
                 // This box matches the backing board that BuildBracket draws: same centre and
                 // size.
-                list.Add(new Bounds(new Vector3(0f, PivotY, BoardZ + 0.011f) * scale,
-                    new Vector3(0.25f, 0.44f, FootH) * scale));
+                list.Add(new Bounds(new Vector3(0f, PivotY, BoardZ + 0.011f) * Scale,
+                    new Vector3(0.25f, 0.44f, FootH) * Scale));
                 // This box spans from the glass plane at z = 0 back to the board, covering the
                 // arms.
-                list.Add(new Bounds(new Vector3(0f, PivotY, BoardZ * 0.5f) * scale,
-                    new Vector3(0.214f, 0.31f, BoardZ) * scale));
+                list.Add(new Bounds(new Vector3(0f, PivotY, BoardZ * 0.5f) * Scale,
+                    new Vector3(0.214f, 0.31f, BoardZ) * Scale));
             }
             else
             {
                 // The cradle box is centred at half its height, so its base rests on the ground at
                 // y = 0.
-                list.Add(new Bounds(new Vector3(0f, height * 0.5f, 0f) * scale,
-                    new Vector3(0.234f, height, 0.14f) * scale));
+                list.Add(new Bounds(new Vector3(0f, height * 0.5f, 0f) * Scale,
+                    new Vector3(0.234f, height, 0.14f) * Scale));
             }
             return list;
         }
@@ -114,7 +113,7 @@ namespace Hourglass.Visual
         private static void BuildGlass(PartSet s, Frame frame)
         {
             const int steps = 40;
-            const float outerH = 0.126f;
+            const float outerH = SandShape.H;
             const float innerH = 0.1244f;
             // End cap: a flat disc with a stepped, moulded rim.
             var profile = new List<Vector2>
@@ -175,8 +174,8 @@ namespace Hourglass.Visual
                 for (var q = 0; q < 4; q++)
                 {
                     var angle = (45f + q * 90f) * Mathf.Deg2Rad;
-                    // Four posts sit at 45°, 135°, 225° and 315° on a radius of 0.062.
-                    s.Push(new Vector3(Mathf.Cos(angle) * 0.062f, 0f, Mathf.Sin(angle) * 0.062f), Quaternion.identity);
+                    // Four posts sit at 45°, 135°, 225° and 315° on a radius of PostR.
+                    s.Push(new Vector3(Mathf.Cos(angle) * SandShape.PostR, 0f, Mathf.Sin(angle) * SandShape.PostR), Quaternion.identity);
                     MeshKit.Lathe(s[wood], post, 14, 1f, 3f, null, true);
                     if (frame == Frame.Bronze)
                     {
@@ -200,12 +199,12 @@ namespace Hourglass.Visual
                 s.Pop();
             }
             // The waist ring and knobs lie at the pivot origin, shared by both halves.
-            MeshKit.Torus(s[wood], Vector3.zero, Quaternion.identity, 0.062f, 0.0042f, 40, 8, 4f, 1f);
+            MeshKit.Torus(s[wood], Vector3.zero, Quaternion.identity, SandShape.PostR, 0.0042f, 40, 8, 4f, 1f);
             MeshKit.Torus(s[trim], Vector3.zero, Quaternion.identity, 0.0071f, 0.0027f, 18, 8, 4f, 1f);
             for (var side = -1; side <= 1; side += 2)
             {
-                // The knobs at x = ±0.062 line up with the inner end of the pins at ±0.066.
-                MeshKit.Sphere(s[wood], new Vector3(side * 0.062f, 0f, 0f), 0.0085f, 10, 6);
+                // The knobs at x = ±PostR line up with the inner end of the pins at ±0.066.
+                MeshKit.Sphere(s[wood], new Vector3(side * SandShape.PostR, 0f, 0f), 0.0085f, 10, 6);
             }
         }
 
