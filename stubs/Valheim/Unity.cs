@@ -1,5 +1,5 @@
 // Stands in for the Unity engine (UnityEngine, UnityEngine.Audio, UnityEngine.Rendering) as far as the
-// plug-in, its self test and the other stand-ins use it. Real where jobs run through it: the object
+// plug-in, its self test and the other stand-ins use it. Real where the plug-in works through it: the object
 // model (hierarchy, components, Instantiate, Destroy), the math, frames and coroutines
 // (Application.RunFrame), simple physics over colliders, meshes that keep their geometry,
 // materials that keep their properties and audio clips that keep their samples. Nothing is

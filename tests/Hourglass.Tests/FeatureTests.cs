@@ -1,4 +1,4 @@
-// One test per job of the plug-in (PLAN.md, "The jobs"), through the plug-in as the host loads it.
+// One test per feature of the plug-in, through the plug-in as the host loads it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,7 +14,7 @@ using Object = UnityEngine.Object;
 
 namespace Hourglass.Tests
 {
-    public class JobTests
+    public class FeatureTests
     {
         [Fact]
         public void Start_BindsTheConfig_RegistersTheTexts_AndPatchesGameStart()
